@@ -93,7 +93,7 @@ public class Plugin : BaseUnityPlugin
     private void OnDestroy()
     {
         // Patches come off first, so nothing re-adds content while it is being removed below.
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(Guid);
         NockGlow.Reset();
 
         // Items in a running world are kept so copies there are not left without a prefab.
