@@ -13,29 +13,24 @@ public static class Program
 {
     public static void Main(string[] args)
     {
-        // The loader: the config folder, then the plug-in, before any world exists.
         Paths.ConfigPath = args.Length > 0 ? args[0] : Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
         LoadPlugin();
-
-        // The game: a world in the player's language, mist ahead, a boar beyond it, an archer with wisplight arrows.
         WakeWorld();
         Localization.instance.SetLanguage(args.Length > 1 ? args[1] : "English");
         new GameObject("Mist") { transform = { position = new Vector3(0f, 0f, 30f) } }.AddComponent<Mister>().m_radius = 3f;
-        var boar = new GameObject("Boar") { transform = { position = new Vector3(0f, 1.5f, 40f) } };
-        boar.AddComponent<Character>();
-        boar.AddComponent<SphereCollider>();
+        var boar = MakeBoar(40f);
         var player = MakePlayer(true);
         var ammo = GiveArrows(player);
         var recipe = ObjectDB.instance.m_recipes.Last();
-        Console.WriteLine($"Arrow: {Localization.instance.Localize(ammo.m_shared.m_name)}");
+        Console.WriteLine("Arrow: " + Localization.instance.Localize(ammo.m_shared.m_name));
         Console.WriteLine($"Recipe: {string.Join(", ", recipe.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount))} at " +
-            (recipe.m_craftingStation != null ? $"{recipe.m_craftingStation.name} level {recipe.m_minStationLevel}" : "no station") + $", makes {recipe.m_amount}");
+            $"{(recipe.m_craftingStation != null ? recipe.m_craftingStation.name : "no station")} level {recipe.m_minStationLevel}, makes {recipe.m_amount}");
 
         player.m_attackDrawTime = 1f;
         Engine.Frame();
-        Console.WriteLine($"Draw glow: {Radius(player.GetComponent<VisEquipment>().m_leftHand.gameObject)} m round the left hand");
+        Console.WriteLine($"Draw glow: {Radius(player)} m round the left hand");
         player.m_attackDrawTime = 0f;
-        var arrow = Object.Instantiate(ammo.m_shared.m_attack.m_attackProjectile, new Vector3(0f, 1.5f, 0.5f), Quaternion.identity);
+        var arrow = Object.Instantiate(ammo.m_shared.m_attack.m_attackProjectile, new Vector3(0f, 1.5f, 0f), Quaternion.identity);
         arrow.GetComponent<Projectile>().Setup(player, new Vector3(0f, 0f, 60f));
         for (var frame = 0; frame < 100 && Radius(boar) == ""; frame++)
         {
@@ -60,6 +55,13 @@ public static class Program
         new GameObject("_ObjectDB").AddComponent<ObjectDB>();
     }
 
+    public static Character MakeBoar(float z)
+    {
+        var boar = new GameObject("Boar") { transform = { position = new Vector3(0f, 1.5f, z) } };
+        boar.AddComponent<SphereCollider>();
+        return boar.AddComponent<Character>();
+    }
+
     public static Player MakePlayer(bool local)
     {
         var body = new GameObject("Player");
@@ -79,5 +81,5 @@ public static class Program
         return player.m_ammoItem = ammo;
     }
 
-    private static string Radius(GameObject holder) => string.Join(", ", holder.GetComponentsInChildren<ParticleSystemForceField>().Select(f => f.endRange));
+    private static string Radius(Component holder) => string.Join(", ", holder.gameObject.GetComponentsInChildren<ParticleSystemForceField>().Select(f => f.endRange));
 }

@@ -21,7 +21,6 @@ namespace BepInEx
 
     public static class Paths
     {
-        // The loader sets it before any plug-in loads.
         public static string ConfigPath { get; set; }
     }
 
@@ -47,7 +46,6 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-    // `[Section]` lines, each followed by its `Key = value` lines.
     public class ConfigFile
     {
         private readonly string _path;
@@ -70,7 +68,6 @@ namespace BepInEx.Configuration
 
         public bool SaveOnConfigSet { get; set; } = true;
 
-        // A value already in the file wins over the default.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
@@ -126,20 +123,9 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
 
-        public void SetSerializedValue(string value)
-        {
-            try
-            {
-                BoxedValue = Convert.ChangeType(value, BoxedValue.GetType(), CultureInfo.InvariantCulture);
-            }
-            catch (FormatException)
-            {
-                Debug.LogWarning($"Config value of setting \"{Definition.Key}\" could not be parsed and will be ignored: {value}");
-            }
-        }
+        public void SetSerializedValue(string value) => BoxedValue = Convert.ChangeType(value, BoxedValue.GetType(), CultureInfo.InvariantCulture);
     }
 
-    // The value stays in its range; a change is announced, then saved when the file saves on each set.
     public sealed class ConfigEntry<T>(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
         : ConfigEntryBase(configFile, definition, description)
     {

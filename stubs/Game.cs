@@ -1,24 +1,20 @@
-// Stand-in for the game: its scene and item database with the few vanilla prefabs the mod reads, players and their
-// items, mist, arrows in flight, its localization, and its network, in-process.
+// Stand-in for the game: scene, item database and the vanilla prefabs the mod reads, players, mist, arrows, words and
+// network, in-process.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 public static class StringExtensionMethods
 {
     public static int GetStableHashCode(this string text) => text.Aggregate(5381, (hash, c) => unchecked(hash * 33 ^ c));
 }
 
-// The vanilla prefabs the mod reads, held inactive as the game's are, so they never run in the world.
 internal static class Vanilla
 {
     private static GameObject s_holder;
-
     public static IEnumerable<GameObject> Prefabs => (s_holder == null ? Build() : s_holder).transform.m_children.Select(t => t.gameObject);
 
     private static GameObject Build()
@@ -74,7 +70,7 @@ public class ObjectDB : MonoBehaviour
 
     private void OnDestroy() => instance = null;
     private void UpdateRegisters() => m_items.ForEach(i => m_itemByHash[i.name.GetStableHashCode()] = i);
-    public GameObject GetItemPrefab(string name) => m_itemByHash.TryGetValue(name.GetStableHashCode(), out var item) && m_items.Contains(item) ? item : null;
+    public GameObject GetItemPrefab(string name) => m_itemByHash.TryGetValue(name.GetStableHashCode(), out var item) ? item : null;
 }
 
 public class ItemDrop : MonoBehaviour
@@ -88,7 +84,6 @@ public class ItemDrop : MonoBehaviour
     {
         public SharedData m_shared = new();
         public GameObject m_dropPrefab;
-
         public ItemData Clone() => (ItemData)MemberwiseClone();
 
         public class SharedData
@@ -103,16 +98,12 @@ public class ItemDrop : MonoBehaviour
 
 public class HitData
 {
-    public struct DamageTypes
-    {
-        public float m_pierce;
-    }
+    public struct DamageTypes { public float m_pierce; }
 }
 
 public class Attack
 {
     public GameObject m_attackProjectile;
-
     public Attack Clone() => (Attack)MemberwiseClone();
 }
 
@@ -127,11 +118,7 @@ public class Recipe : ScriptableObject
 
 public class Piece : MonoBehaviour
 {
-    public class Requirement
-    {
-        public ItemDrop m_resItem;
-        public int m_amount = 1;
-    }
+    public class Requirement { public ItemDrop m_resItem; public int m_amount = 1; }
 }
 
 public class CraftingStation : MonoBehaviour;
@@ -139,7 +126,6 @@ public class CraftingStation : MonoBehaviour;
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new();
-
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public void AddItem(ItemDrop.ItemData item) => m_inventory.Add(item);
 }
@@ -147,7 +133,6 @@ public class Inventory
 public class Container : MonoBehaviour
 {
     private readonly Inventory m_inventory = new();
-
     public Inventory GetInventory() => m_inventory;
 }
 
@@ -159,7 +144,7 @@ public class Player : Character
     private static readonly List<Player> s_players = new();
     private readonly Inventory m_inventory = new();
     public ItemDrop.ItemData m_ammoItem;
-    // How long the bow has been drawn, of the second a full draw takes.
+    // Seconds the bow has been drawn; a full draw takes one.
     public float m_attackDrawTime;
 
     private void Awake() => s_players.Add(this);
@@ -170,15 +155,11 @@ public class Player : Character
     public float GetAttackDrawPercentage() => Mathf.Clamp01(m_attackDrawTime);
 }
 
-public class VisEquipment : MonoBehaviour
-{
-    public Transform m_leftHand;
-}
+public class VisEquipment : MonoBehaviour { public Transform m_leftHand; }
 
 public class ZDO
 {
     private readonly Dictionary<string, int> m_ints = new();
-
     public int GetInt(string name) => m_ints.TryGetValue(name, out var value) ? value : 0;
     public void Set(string name, int value) => m_ints[name] = value;
 }
@@ -186,7 +167,7 @@ public class ZDO
 public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0;
-    // The ZDO the next view to wake takes: how a copy of an object that is already somewhere is made.
+    // The ZDO the next view to wake takes, as a copy of an object made elsewhere does.
     public static ZDO m_initZDO;
     private static readonly List<ZNetView> s_views = new();
     private ZDO m_zdo;
@@ -200,28 +181,25 @@ public class ZNetView : MonoBehaviour
 
     private void OnDestroy() => s_views.Remove(this);
     public bool IsValid() => m_zdo != null;
-    // In-process, every object is made on this machine, which owns it.
     public bool IsOwner() => IsValid();
     public ZDO GetZDO() => m_zdo;
     public void Register(string name, Action<long> f) => m_functions[name] = f;
 
-    // Every view of the same ZDO is a copy of the object on some machine: the RPC reaches each of them.
     public void InvokeRPC(long target, string method, params object[] parameters) =>
         s_views.Where(v => v.m_zdo == m_zdo && v.m_functions.ContainsKey(method)).ToList().ForEach(v => v.m_functions[method](Everybody));
 }
 
+// A mist area: a column m_radius round, as high as the sky.
 public class Mister : MonoBehaviour
 {
     private static readonly List<Mister> s_instances = new();
     public float m_radius = 30f;
-    public float m_height = 10f;
 
     private void Awake() => s_instances.Add(this);
     private void OnDestroy() => s_instances.Remove(this);
 
-    // Whether a sphere round the point reaches into a mist area, a column m_radius round and m_height high.
-    public static bool InsideMister(Vector3 p, float radius = 0f) => s_instances.Any(m => p.y - radius < m.transform.position.y + m.m_height &&
-        Vector3.Distance(new Vector3(p.x, 0f, p.z), new Vector3(m.transform.position.x, 0f, m.transform.position.z)) < m.m_radius + radius);
+    public static bool InsideMister(Vector3 p, float radius) =>
+        s_instances.Any(m => Vector3.Distance(new Vector3(p.x, 0f, p.z), new Vector3(m.transform.position.x, 0f, m.transform.position.z)) < m.m_radius + radius);
 }
 
 public class Projectile : MonoBehaviour
@@ -232,11 +210,10 @@ public class Projectile : MonoBehaviour
 
     public void Setup(Character owner, Vector3 velocity) => (m_owner, m_vel) = (owner, velocity);
 
-    // Flies straight until it comes within reach of a collider that isn't its owner's, and stays there.
     private void Update()
     {
         transform.position += m_didHit ? default : m_vel * Time.deltaTime;
-        var hit = Object.FindObjectsByType<SphereCollider>(FindObjectsSortMode.None).FirstOrDefault(c => Vector3.Distance(transform.position, c.transform.position) <= c.radius &&
+        var hit = FindObjectsByType<SphereCollider>(FindObjectsSortMode.None).FirstOrDefault(c => Vector3.Distance(transform.position, c.transform.position) <= c.radius &&
             c.GetComponentInParent<Character>() is var body && (body == null || body != m_owner));
         if (!m_didHit && hit != null)
         {
@@ -259,7 +236,6 @@ public class Localization
     public string GetSelectedLanguage() => m_language;
     public void AddWord(string key, string text) => m_translations[key] = text;
 
-    // The game's own words are loaded anew for the language, then everyone else's.
     public void SetLanguage(string language)
     {
         m_language = language;
@@ -268,18 +244,16 @@ public class Localization
         OnLanguageChange?.Invoke();
     }
 
-    public string Localize(string text) => m_cache.m_items.TryGetValue(text, out var done) ? done : m_cache.m_items[text] =
-        Regex.Replace(text, "\\$(\\w+)", m => m_translations.TryGetValue(m.Groups[1].Value, out var word) ? word : "[" + m.Groups[1].Value + "]");
+    public string Localize(string text) => m_cache.m_items.TryGetValue(text, out var done) ? done :
+        m_cache.m_items[text] = m_translations.TryGetValue(text.TrimStart('$'), out var word) ? word : $"[{text.TrimStart('$')}]";
 
     private class Cache
     {
         public readonly Dictionary<string, string> m_items = new();
-
         public void EvictAll() => m_items.Clear();
     }
 }
 
-// The network in-process: a ZNet a machine, each with its routed RPC; a peer is the other machine's.
 public class ZNet(bool isServer)
 {
     public static ZNet instance;
@@ -299,11 +273,7 @@ public class ZNet(bool isServer)
     public static void Select(ZNet net) => (instance, ZRoutedRpc.instance) = (net, net?.m_routedRpc);
 }
 
-public class ZNetPeer
-{
-    public long m_uid;
-    internal ZRoutedRpc m_rpc;
-}
+public class ZNetPeer { public long m_uid; internal ZRoutedRpc m_rpc; }
 
 public class ZRoutedRpc
 {
@@ -314,7 +284,6 @@ public class ZRoutedRpc
 
     public void Register<T>(string name, Action<long, T> f) where T : ZPackage => m_functions[name] = (sender, package) => f(sender, (T)package);
 
-    // Each receiver reads its own copy of the bytes.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, ZPackage package) =>
         ZNet.instance.GetPeers().Where(p => p.m_uid == targetPeerID && p.m_rpc.m_functions.ContainsKey(methodName)).ToList()
             .ForEach(p => p.m_rpc.m_functions[methodName](m_uid, new ZPackage(package.GetArray())));
@@ -322,14 +291,9 @@ public class ZRoutedRpc
 
 public class ZPackage
 {
-    private readonly MemoryStream m_stream = new();
+    private readonly MemoryStream m_stream;
 
-    public ZPackage()
-    {
-    }
-
-    public ZPackage(byte[] data) => m_stream = new MemoryStream(data);
-
+    public ZPackage(byte[] data = null) => m_stream = data == null ? new MemoryStream() : new MemoryStream(data);
     public void Write(int data) => new BinaryWriter(m_stream).Write(data);
     public void Write(string data) => new BinaryWriter(m_stream).Write(data);
     public int ReadInt() => new BinaryReader(m_stream).ReadInt32();

@@ -9,6 +9,7 @@ namespace UnityEngine;
 
 public enum FindObjectsSortMode { None }
 
+#pragma warning disable CS0660, CS0661
 public class Object
 {
     internal static readonly List<GameObject> Live = new();
@@ -19,17 +20,14 @@ public class Object
     // A destroyed object compares equal to null, as the engine's do.
     public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : !Dead(b) && ReferenceEquals(a, b);
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public override bool Equals(object other) => base.Equals(other);
-    public override int GetHashCode() => base.GetHashCode();
     private static bool Dead(Object o) => o is null || o.m_destroyed;
 
     public static GameObject Instantiate(GameObject original, Transform parent) => Copy(original, parent, original.transform.localPosition, "(Clone)");
     public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) => Copy(original, null, position, "(Clone)");
 
-    // Components are copied field by field, children with them; the copy wakes if it is active.
     private static GameObject Copy(GameObject original, Transform parent, Vector3 at, string suffix = "")
     {
-        var copy = new GameObject(original.name + suffix) { m_activeSelf = original.activeSelf };
+        var copy = new GameObject(original.name + suffix) { m_activeSelf = original.m_activeSelf };
         copy.transform.SetParent(parent, false);
         copy.transform.localPosition = at;
         foreach (var clone in original.m_components.Where(c => !(c is Transform)).Select(c => (Component)c.MemberwiseClone()))
@@ -45,29 +43,25 @@ public class Object
 
     public static void Destroy(Object obj)
     {
-        if (obj is GameObject go && go != null)
+        if (obj == null)
+        {
+            return;
+        }
+
+        obj.m_destroyed = true;
+        if (obj is GameObject go)
         {
             go.transform.m_children.ToList().ForEach(c => Destroy(c.gameObject));
-            go.m_components.Where(c => !(c is Transform)).ToList().ForEach(Destroy);
+            go.m_components.Where(c => c != go.transform).ToList().ForEach(Destroy);
             go.transform.SetParent(null, false);
             Live.Remove(go);
         }
-        else if (obj is Component c && c != null)
+        else if (obj is Component c && c.gameObject.m_components.Remove(c) && c.m_awake)
         {
-            c.gameObject.m_components.Remove(c);
-            if (c.m_awake)
-            {
-                c.Send("OnDestroy");
-            }
-        }
-
-        if (obj is object)
-        {
-            obj.m_destroyed = true;
+            c.Send("OnDestroy");
         }
     }
 
-    // Only objects active in the scene are found, not prefabs in an inactive holder.
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
         Live.Where(g => g.activeInHierarchy).SelectMany(g => g.m_components.OfType<T>()).ToArray();
 }
@@ -107,7 +101,6 @@ public sealed class GameObject : Object
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => !includeInactive && !activeInHierarchy ? new T[0] :
         m_components.OfType<T>().Concat(transform.m_children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
 
-    // Awake runs once, when a component is first active in the scene.
     internal void Wake()
     {
         if (activeInHierarchy)
@@ -137,12 +130,8 @@ public class Component : Object
 
 public class MonoBehaviour : Component;
 
-public class ScriptableObject : Object
-{
-    public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-}
+public class ScriptableObject : Object { public static T CreateInstance<T>() where T : ScriptableObject, new() => new T(); }
 
-// Positions only: nothing here rotates or scales.
 public class Transform : Component
 {
     internal readonly List<Transform> m_children = new();
@@ -170,15 +159,9 @@ public class Transform : Component
 
 public class Collider : Component;
 
-public class SphereCollider : Collider
-{
-    public float radius = 1f;
-}
+public class SphereCollider : Collider { public float radius = 1f; }
 
-public class ParticleSystemForceField : Component
-{
-    public float endRange;
-}
+public class ParticleSystemForceField : Component { public float endRange; }
 
 public struct Vector3
 {
@@ -194,10 +177,7 @@ public struct Vector3
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 }
 
-public struct Quaternion
-{
-    public static Quaternion identity => default;
-}
+public struct Quaternion { public static Quaternion identity => default; }
 
 public static class Mathf
 {
@@ -213,12 +193,8 @@ public static class Time
     public static float deltaTime { get; internal set; }
 }
 
-public static class Debug
-{
-    public static void LogWarning(object message) => Console.WriteLine("[Warning:  Unity] " + message);
-}
+public static class Debug { public static void LogWarning(object message) => Console.WriteLine("[Warning:  Unity] " + message); }
 
-// The engine's player loop, the stand-in's own: the example and the tests drive it.
 public static class Engine
 {
     public static void Frame(float deltaTime = 0.02f)
@@ -234,6 +210,5 @@ public static class Engine
         }
     }
 
-    // A new scene: every object there is goes.
     public static void Clear() => Object.Live.Where(g => g.transform.parent == null).ToList().ForEach(Object.Destroy);
 }

@@ -1,21 +1,14 @@
-using System;
 using System.Collections.Generic;
-using System.Reflection;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
 namespace WisplightArrows;
 
-// The wisplight arrow, made from the game's wooden arrow: its item, its projectile with the wisp, the glows and the recipe.
+// The wisplight arrow, made from the wooden one: its item, projectile with the wisp, glows and recipe.
 internal static class ArrowItem
 {
-    private const string RecipeName = "Recipe_melvorio_wisparrow";
-
-    // Copies the wooden arrow's stat block, so the arrow's own numbers leave the wooden arrow's alone.
-    private static readonly MethodInfo Clone = AccessTools.Method(typeof(object), "MemberwiseClone");
-
-    // Landing glows still lit, with the time each was lit for.
     private static readonly List<(TrailPoint Glow, float Seconds)> Lit = new List<(TrailPoint, float)>();
 
     private static GameObject _landingGlow;
@@ -39,23 +32,13 @@ internal static class ArrowItem
             return;
         }
 
-        // The projectile and the glow are no items, so they go into the scene alone.
         ItemReload.Replace(scene, db, new[] { Prefab });
         ItemReload.Replace(scene, null, new[] { ProjectilePrefab, _landingGlow });
         Content.Add(scene, db, Prefab);
-        Content.Add(scene, null, ProjectilePrefab);
-        Content.Add(scene, null, _landingGlow);
+        Content.Add(scene, null, ProjectilePrefab, _landingGlow);
         if (db != null)
         {
-            if (_recipe == null)
-            {
-                _recipe = ScriptableObject.CreateInstance<Recipe>();
-                _recipe.name = RecipeName;
-                _recipe.m_item = Prefab.GetComponent<ItemDrop>();
-            }
-
-            db.m_recipes.RemoveAll(r => r != null && r != _recipe && r.name == RecipeName);
-            db.m_recipes.Remove(_recipe);
+            db.m_recipes.RemoveAll(r => r != null && r.name == _recipe.name);
             db.m_recipes.Add(_recipe);
             Content.Add(db, _recipe);
         }
@@ -63,6 +46,7 @@ internal static class ArrowItem
         ApplyRecipeSettings();
     }
 
+    // A cost or station with a mistake keeps the last good one; stations are pieces of the world, so the menu has none.
     public static void ApplyRecipeSettings()
     {
         if (_recipe == null || ObjectDB.instance == null)
@@ -72,11 +56,20 @@ internal static class ArrowItem
 
         _recipe.m_amount = Plugin.PerCraft.Value;
         _recipe.m_resources = Cost(Plugin.Cost.Value) ?? _recipe.m_resources;
-        // Stations are pieces of the world: in the menu there is none to look up yet.
-        if (ZNetScene.instance != null && Station(Plugin.Station.Value, out var station, out var level))
+        var station = Plugin.Station.Value.Split(':');
+        var prefab = station.Length == 2 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(station[0].Trim()) : null;
+        if (Plugin.Station.Value.Trim() == "none")
         {
-            _recipe.m_craftingStation = station;
+            _recipe.m_craftingStation = null;
+        }
+        else if (prefab != null && prefab.GetComponent<CraftingStation>() != null && int.TryParse(station[1], out var level) && level > 0)
+        {
+            _recipe.m_craftingStation = prefab.GetComponent<CraftingStation>();
             _recipe.m_minStationLevel = level;
+        }
+        else if (ZNetScene.instance != null)
+        {
+            Plugin.Log.LogWarning($"Station '{Plugin.Station.Value}' is no station and level above 0, nor none: the last good one stays");
         }
     }
 
@@ -91,10 +84,10 @@ internal static class ArrowItem
 
     public static void ApplyMist()
     {
-        SetRadius(ProjectilePrefab, Plugin.FlightRadius.Value);
-        foreach (var trail in Object.FindObjectsByType<MistTrail>(FindObjectsSortMode.None))
+        foreach (var field in Object.FindObjectsByType<MistTrail>(FindObjectsSortMode.None).Select(t => t.gameObject).Append(ProjectilePrefab).Where(a => a != null)
+            .SelectMany(a => a.GetComponentsInChildren<ParticleSystemForceField>(true)))
         {
-            SetRadius(trail.gameObject, Plugin.FlightRadius.Value);
+            field.endRange = Plugin.FlightRadius.Value;
         }
 
         // Begin again keeps a glow's age, so it takes the new radius and keeps its time.
@@ -109,7 +102,6 @@ internal static class ArrowItem
         Lit.Clear();
     }
 
-    // Prefabs sit in an inactive holder, so they never run as objects of the world.
     private static void Build(GameObject wood)
     {
         var holder = new GameObject("melvorio_wisparrow_prefabs");
@@ -120,12 +112,13 @@ internal static class ArrowItem
         ProjectilePrefab.AddComponent<MistTrail>();
         // A force field is what parts the game's mist; the wisp is the light MistTrail.PutOut hides.
         Field("wisp", ProjectilePrefab);
-        SetRadius(ProjectilePrefab, Plugin.FlightRadius.Value);
+        ApplyMist();
 
         Prefab = Object.Instantiate(wood, holder.transform);
         Prefab.name = "melvorio_wisparrow";
         var item = Prefab.GetComponent<ItemDrop>();
-        var shared = (ItemDrop.ItemData.SharedData)Clone.Invoke(woodShared, null);
+        // The arrow's own stat block, so its numbers leave the wooden arrow's alone.
+        var shared = Traverse.Create(woodShared).Method("MemberwiseClone").GetValue<ItemDrop.ItemData.SharedData>();
         shared.m_name = "$item_melvorio_wisparrow";
         shared.m_description = "$item_melvorio_wisparrow_description";
         shared.m_attack = shared.m_attack.Clone();
@@ -142,6 +135,9 @@ internal static class ArrowItem
         _landingGlow = Field("melvorio_wisparrow_glow", holder);
         _landingGlow.AddComponent<ZNetView>();
         _landingGlow.AddComponent<TrailPoint>();
+        _recipe = ScriptableObject.CreateInstance<Recipe>();
+        _recipe.name = "Recipe_melvorio_wisparrow";
+        _recipe.m_item = item;
     }
 
     private static GameObject Field(string name, GameObject parent)
@@ -152,25 +148,15 @@ internal static class ArrowItem
         return field;
     }
 
-    private static void SetRadius(GameObject holder, float radius)
-    {
-        foreach (var field in holder != null ? holder.GetComponentsInChildren<ParticleSystemForceField>(true) : new ParticleSystemForceField[0])
-        {
-            field.endRange = radius;
-        }
-    }
-
-    // `Name:amount, ...`, or null when a part has a mistake.
     private static Piece.Requirement[] Cost(string text)
     {
         var cost = new List<Piece.Requirement>();
-        foreach (var part in text.Split(','))
+        foreach (var pair in text.Split(',').Select(part => part.Split(':')))
         {
-            var pair = part.Split(':');
             var prefab = pair.Length == 2 ? ObjectDB.instance.GetItemPrefab(pair[0].Trim()) : null;
             if (prefab == null || !int.TryParse(pair[1], out var amount) || amount < 1)
             {
-                Plugin.Log.LogWarning($"Cost: '{part.Trim()}' is no item name and amount above 0; the last good cost stays");
+                Plugin.Log.LogWarning($"Cost '{string.Join(":", pair).Trim()}' is no item and amount above 0: the last good cost stays");
                 return null;
             }
 
@@ -180,23 +166,6 @@ internal static class ArrowItem
         return cost.ToArray();
     }
 
-    // `prefab:level`, or `none` for no station.
-    private static bool Station(string text, out CraftingStation station, out int level)
-    {
-        var pair = text.Split(':');
-        var prefab = pair.Length == 2 ? ZNetScene.instance.GetPrefab(pair[0].Trim()) : null;
-        station = prefab != null ? prefab.GetComponent<CraftingStation>() : null;
-        level = 1;
-        if (text.Trim().Equals("none", StringComparison.OrdinalIgnoreCase) || station != null && int.TryParse(pair[1], out level) && level > 0)
-        {
-            return true;
-        }
-
-        Plugin.Log.LogWarning($"Station: '{text.Trim()}' is no station and level above 0, nor none; the last good station stays");
-        return false;
-    }
-
-    // Whenever a world, or the menu's database, wakes after the plug-in has loaded, the arrow goes in.
     [HarmonyPatch(typeof(ZNetScene), "Awake")]
     private static class SceneAwake
     {
@@ -209,14 +178,13 @@ internal static class ArrowItem
         private static void Postfix(ObjectDB __instance) => Register(ZNetScene.instance, __instance);
     }
 
-    // The hit: every copy of the arrow stops its trail, and a glow keeps the mist away where it landed, or round the
-    // creature it hit, following it.
+    // Every copy of the arrow stops its trail, and a glow keeps the mist away where it landed, or follows the creature hit.
     [HarmonyPatch(typeof(Projectile), "OnHit")]
     private static class Hit
     {
         private static void Postfix(Projectile __instance, Collider collider, Vector3 hitPoint)
         {
-            if (__instance.GetComponent<MistTrail>() == null || _landingGlow == null)
+            if (__instance.GetComponent<MistTrail>() == null)
             {
                 return;
             }

@@ -10,25 +10,19 @@ using Xunit;
 
 namespace WisplightArrows.Tests;
 
-// Each test has its own config folder, and its loader, world and scene come and go with it.
 public abstract class Host : IDisposable
 {
     protected readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "wisplight-" + Guid.NewGuid());
     protected GameObject Loader;
 
-    protected Host(bool world)
+    protected Host()
     {
         Paths.ConfigPath = ConfigDir;
         Loader = Example.Program.LoadPlugin();
-        if (world)
-        {
-            Example.Program.WakeWorld();
-        }
+        Example.Program.WakeWorld();
     }
 
     protected string ConfigFile => Path.Combine(ConfigDir, Plugin.Guid + ".cfg");
-    protected static Recipe Recipe => ObjectDB.instance.m_recipes.SingleOrDefault();
-    protected static string Resources => string.Join(", ", Recipe.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
 
     public void Dispose()
     {
@@ -39,14 +33,10 @@ public abstract class Host : IDisposable
         Directory.Delete(ConfigDir, true);
     }
 
+    protected static string Recipe() => ObjectDB.instance.m_recipes.Select(r =>
+        $"{string.Join(", ", r.m_resources.Select(q => q.m_resItem.name + ":" + q.m_amount))} {r.m_craftingStation?.name}:{r.m_minStationLevel} {r.m_amount}").Single();
+
     protected static int Count(string name) => ZNetScene.instance.m_prefabs.Count(p => p.name == name) + ObjectDB.instance.m_items.Count(p => p.name == name);
     protected static float[] Radii(Component holder) => holder.gameObject.GetComponentsInChildren<ParticleSystemForceField>(true).Select(f => f.endRange).ToArray();
-    protected static Projectile Arrow() => UnityEngine.Object.Instantiate(ArrowItem.ProjectilePrefab, new Vector3(0f, 1f, 0f), Quaternion.identity).GetComponent<Projectile>();
-
-    protected static Character Boar(float z)
-    {
-        var boar = new GameObject("Boar") { transform = { position = new Vector3(0f, 1f, z) } };
-        boar.AddComponent<SphereCollider>();
-        return boar.AddComponent<Character>();
-    }
+    protected static Projectile Arrow() => UnityEngine.Object.Instantiate(ArrowItem.ProjectilePrefab, new Vector3(0f, 1.5f, 0f), Quaternion.identity).GetComponent<Projectile>();
 }

@@ -1,22 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 
 namespace HeaveHo.Shared;
 
-// Settings the host decides: bound in the player's config file as usual, and while the player is on a server the
-// server's values stand in for the player's own, without being written to the player's file.
+// Settings bound in the player's file; on a server, the server's values stand in for them without being written there.
 internal sealed class ServerSettings : IDisposable
 {
     private readonly string _rpc;
     private readonly ConfigFile _config;
     private readonly ManualLogSource _log;
     private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
-    // The players who have every value already.
     private readonly HashSet<long> _sentTo = new HashSet<long>();
 
-    // The player's own values, kept while the server's are in force.
     private Dictionary<ConfigEntryBase, string> _own;
     private bool _ownSaveOnSet;
     private ZRoutedRpc _listening;
@@ -33,7 +31,6 @@ internal sealed class ServerSettings : IDisposable
     {
         var entry = _config.Bind(section, key, value, new ConfigDescription(description, acceptable));
         _entries.Add(entry);
-        // A change on the server goes out to every player on the next update.
         entry.SettingChanged += (_, _) => _changed = true;
         return entry;
     }
@@ -44,59 +41,42 @@ internal sealed class ServerSettings : IDisposable
         if (net == null)
         {
             // Off any server, the player's own values are back.
-            Restore();
-            _listening = null;
+            Dispose();
             _sentTo.Clear();
-            return;
         }
-
-        if (!net.IsServer())
+        else if (!net.IsServer() && _listening != ZRoutedRpc.instance)
         {
-            if (_listening != ZRoutedRpc.instance)
+            _listening = ZRoutedRpc.instance;
+            _listening.Register<ZPackage>(_rpc, Receive);
+        }
+        else if (net.IsServer())
+        {
+            // A player who just connected gets every value; after a change everybody does.
+            foreach (var peer in net.GetPeers().Where(p => _sentTo.Add(p.m_uid) | _changed).ToList())
             {
-                _listening = ZRoutedRpc.instance;
-                _listening.Register<ZPackage>(_rpc, Receive);
+                var package = new ZPackage();
+                package.Write(_entries.Count);
+                _entries.ForEach(e => new[] { e.Definition.Section, e.Definition.Key, e.GetSerializedValue() }.ToList().ForEach(package.Write));
+                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, _rpc, package);
             }
 
-            return;
+            _changed = false;
         }
-
-        // A player who just connected gets every value; after a change everybody does.
-        ZPackage package = null;
-        foreach (var peer in net.GetPeers())
-        {
-            if (_sentTo.Add(peer.m_uid) | _changed)
-            {
-                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, _rpc, package ??= Pack());
-            }
-        }
-
-        _changed = false;
     }
 
     public void Dispose()
     {
-        Restore();
         _listening = null;
-    }
-
-    private ZPackage Pack()
-    {
-        var package = new ZPackage();
-        package.Write(_entries.Count);
-        foreach (var entry in _entries)
+        if (_own != null)
         {
-            package.Write(entry.Definition.Section);
-            package.Write(entry.Definition.Key);
-            package.Write(entry.GetSerializedValue());
+            _own.ToList().ForEach(pair => pair.Key.SetSerializedValue(pair.Value));
+            _config.SaveOnConfigSet = _ownSaveOnSet;
+            _own = null;
         }
-
-        return package;
     }
 
     private void Receive(long sender, ZPackage package)
     {
-        // A handler left behind by a disposed instance does nothing.
         if (_listening == null)
         {
             return;
@@ -104,12 +84,7 @@ internal sealed class ServerSettings : IDisposable
 
         if (_own == null)
         {
-            _own = new Dictionary<ConfigEntryBase, string>();
-            foreach (var entry in _entries)
-            {
-                _own[entry] = entry.GetSerializedValue();
-            }
-
+            _own = _entries.ToDictionary(e => e, e => e.GetSerializedValue());
             // Saving is held off so the server's values never reach the player's file.
             _ownSaveOnSet = _config.SaveOnConfigSet;
             _config.SaveOnConfigSet = false;
@@ -117,28 +92,10 @@ internal sealed class ServerSettings : IDisposable
 
         for (var count = package.ReadInt(); count > 0; count--)
         {
-            var section = package.ReadString();
-            var key = package.ReadString();
-            var value = package.ReadString();
+            var (section, key, value) = (package.ReadString(), package.ReadString(), package.ReadString());
             _entries.Find(e => e.Definition.Section == section && e.Definition.Key == key)?.SetSerializedValue(value);
         }
 
         _log.LogInfo("Settings received from the server");
-    }
-
-    private void Restore()
-    {
-        if (_own == null)
-        {
-            return;
-        }
-
-        foreach (var pair in _own)
-        {
-            pair.Key.SetSerializedValue(pair.Value);
-        }
-
-        _config.SaveOnConfigSet = _ownSaveOnSet;
-        _own = null;
     }
 }
