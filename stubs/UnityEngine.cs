@@ -79,7 +79,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform { get; }
-    public bool activeSelf => m_activeSelf;
     public bool activeInHierarchy => m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
     public void SetActive(bool value)

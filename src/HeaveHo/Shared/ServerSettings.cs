@@ -52,11 +52,16 @@ internal sealed class ServerSettings : IDisposable
         else if (net.IsServer())
         {
             // A player who just connected gets every value; after a change everybody does.
+            ZPackage package = null;
             foreach (var peer in net.GetPeers().Where(p => _sentTo.Add(p.m_uid) | _changed).ToList())
             {
-                var package = new ZPackage();
-                package.Write(_entries.Count);
-                _entries.ForEach(e => new[] { e.Definition.Section, e.Definition.Key, e.GetSerializedValue() }.ToList().ForEach(package.Write));
+                if (package == null)
+                {
+                    package = new ZPackage();
+                    package.Write(_entries.Count);
+                    _entries.ForEach(e => new[] { e.Definition.Section, e.Definition.Key, e.GetSerializedValue() }.ToList().ForEach(package.Write));
+                }
+
                 ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, _rpc, package);
             }
 
