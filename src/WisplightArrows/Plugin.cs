@@ -1,15 +1,13 @@
-using System;
 using Melvorio.Shared;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using HeaveHo.Shared;
-using UnityEngine;
 
 namespace WisplightArrows;
 
-[BepInPlugin("melvorio.valheim.wisplightarrows", "WisplightArrows", "1.0.0")]
+[BepInPlugin(Guid, Name, Version)]
 public class Plugin : BaseUnityPlugin
 {
     public const string Guid = "melvorio.valheim.wisplightarrows";
