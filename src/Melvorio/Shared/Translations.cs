@@ -5,10 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Melvorio.Shared;
 
@@ -22,7 +20,7 @@ internal static class Translations
     private static string _overrideDir;
     private static bool _hooked;
 
-    public static void Load(BepInEx.BaseUnityPlugin plugin)
+    public static void Load(BaseUnityPlugin plugin)
     {
         Languages.Clear();
         var assembly = plugin.GetType().Assembly;
@@ -36,7 +34,7 @@ internal static class Translations
 
         // Without a bundled English file the fallback is empty, and T returns the key itself.
         _english = Languages.TryGetValue("English", out var english) ? english : new Dictionary<string, string>();
-        _overrideDir = Path.Combine(BepInEx.Paths.ConfigPath, "translations", plugin.Info.Metadata.GUID);
+        _overrideDir = Path.Combine(Paths.ConfigPath, "translations", plugin.Info.Metadata.GUID);
         if (!_hooked)
         {
             // The hook is added once even if Load runs again, so Apply isn't called twice per
@@ -136,7 +134,7 @@ internal static class Translations
         catch (Exception e)
         {
             // An unreadable player file only logs a warning; the bundled words are still applied.
-            UnityEngine.Debug.LogWarning("Translations: couldn't read the player's " + current + " file: " + e.Message);
+            Debug.LogWarning("Translations: couldn't read the player's " + current + " file: " + e.Message);
         }
 
         foreach (var pair in words)
