@@ -58,26 +58,25 @@ internal class MistTrail : MonoBehaviour
             return;
         }
 
-        var ground = Vector3.Distance(_last, now);
-        if (ground < spacing)
+        var distance = Vector3.Distance(_last, now);
+        if (distance < spacing)
         {
             return;
         }
 
         // At most 20 points per frame, so a long frame gap can't spawn an unbounded number.
-        var steps = Mathf.Min(Mathf.FloorToInt(ground / spacing), 20);
+        var steps = Mathf.Min(Mathf.FloorToInt(distance / spacing), 20);
         for (var s = 1; s <= steps; s++)
         {
-            var at = Vector3.Lerp(_last, now, s * spacing / ground);
+            var at = Vector3.Lerp(_last, now, s * spacing / distance);
             if (Mister.InsideMister(at, radius))
             {
-                var trailPoint = Object.Instantiate(point, at, Quaternion.identity);
-                trailPoint.GetComponent<TrailPoint>().Begin(radius, seconds);
+                Object.Instantiate(point, at, Quaternion.identity).GetComponent<TrailPoint>().Begin(radius, seconds);
             }
         }
 
         // The last point is advanced only to the final dropped step, keeping the leftover distance
         // for the next frame so the spacing stays even.
-        _last = Vector3.Lerp(_last, now, steps * spacing / ground);
+        _last = Vector3.Lerp(_last, now, steps * spacing / distance);
     }
 }
