@@ -7,7 +7,7 @@ internal class MistTrail : MonoBehaviour
 {
     public const string HitRpc = "melvorio_wisparrow_hit";
 
-    private const float Spacing = 0.6f;
+    private const float SpacingPart = 0.6f;
 
     private Vector3 _last;
     private bool _started;
@@ -48,7 +48,7 @@ internal class MistTrail : MonoBehaviour
         var radius = Plugin.FlightRadius.Value;
         // Points are spaced at 0.6 of the radius but never under a metre; with a 10 m radius one
         // lands every 6 m.
-        var spacing = Mathf.Max(1f, radius * Spacing);
+        var spacing = Mathf.Max(1f, radius * SpacingPart);
         var now = transform.position;
         // The first frame only records the start, so no point is dropped at the bow.
         if (!_started)
