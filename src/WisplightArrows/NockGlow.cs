@@ -26,7 +26,7 @@ internal static class NockGlow
         {
             // This client only writes its own flag; other players are read from their synced
             // state.
-            Send(mine, IsDrawingOne(mine));
+            Send(mine, IsDrawingWisplight(mine));
         }
 
         foreach (var player in Player.GetAllPlayers())
@@ -126,7 +126,7 @@ internal static class NockGlow
         _sentFor = null;
     }
 
-    private static bool IsDrawingOne(Player player)
+    private static bool IsDrawingWisplight(Player player)
     {
         // Any draw at all counts; a bow that isn't pulled never parts the mist.
         if (player.GetAttackDrawPercentage() <= 0f)
