@@ -35,7 +35,7 @@ internal class TrailPoint : MonoBehaviour
 
         // Full size for the first 60% of its time, then shrinks linearly to zero; with 4 s it
         // starts shrinking at 2.4 s and reaches half size at 3.2 s.
-        var shrinkFrom = _seconds * 0.6f;
+        var shrinkFrom = _seconds * (1f - ShrinkPart);
         if (_age > shrinkFrom)
         {
             _field.endRange = _radius * (1f - (_age - shrinkFrom) / (_seconds * ShrinkPart));
