@@ -18,7 +18,7 @@ internal static class Content
     public static void RemoveAll(bool keepItems)
     {
         Recipes.ForEach(r => r.Db?.m_recipes.Remove(r.Recipe));
-        foreach (var (scene, db, prefab) in Prefabs.Where(_ => !keepItems))
+        foreach (var (scene, db, prefab) in keepItems ? [] : Prefabs)
         {
             scene?.m_prefabs.Remove(prefab);
             db?.m_items.Remove(prefab);
